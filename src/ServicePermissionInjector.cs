@@ -23,10 +23,8 @@ namespace TechToolCustomActions
         try
         {
           session.Log($"Injection of permissions in services {service} - started ");
-          // This returns instead of continuing, so a missing service also skips every service
-          // after it in the list.
           if (!ServiceExist(service))
-            return;
+            continue;
           var p = StartProcess("sc", "sdshow \"" + service + "\"");
           var sPermissions = p.StandardOutput.ReadToEnd();
           p.WaitForExit();
