@@ -663,7 +663,7 @@ namespace TechToolCustomActions
                          "--VP_DLL=\"" + ProgramFilesx86() +
                          "\\Tech Tool\\Tech Tool\\ApciDBUpdate\\TorronixIt.Waf.ApciDbUpdate.ApciVersionProvider.dll" + "\"" +
                          " " +
-                         "--PARAM=\"DataBaseType; aftermarket; string\" --HIDDEN=true --FILECOPY_DIR=\"C:\\ProgramData\\Tech Tool\\Waf\\DtR\\Updates\\";
+                         "--PARAM=\"DataBaseType; aftermarket; string\" --HIDDEN=true --FILECOPY_DIR=\"C:\\ProgramData\\Tech Tool\\Waf\\DtR\\Updates\\\\\"";
                          
                 session.Log("Trying to register Diagnostic Communication Database 000.009 track with the command:" +
                             arguments);
@@ -693,7 +693,7 @@ namespace TechToolCustomActions
                              "--VP_DLL=\"" + ProgramFilesx86() +
                              "\\Tech Tool\\Tech Tool\\ApciDBUpdate\\TorronixIt.Waf.ApciDbUpdate.ApciVersionProvider.dll" + "\"" +
                              " " +
-                             "--PARAM=\"DataBaseType; manufacture; string\" --HIDDEN=true --FILECOPY_DIR=\"C:\\ProgramData\\Tech Tool\\Waf\\OtD\\Updates\\";
+                             "--PARAM=\"DataBaseType; manufacture; string\" --HIDDEN=true --FILECOPY_DIR=\"C:\\ProgramData\\Tech Tool\\Waf\\OtD\\Updates\\\\\"";
 
                     session.Log("Trying to register Diagnostic Communication Database (M) 000.009 track with the command:" +
                                 arguments);
@@ -885,7 +885,7 @@ namespace TechToolCustomActions
                 var arguments = "--APP_NEW=\"" + track + "\" --EMBLAID=" + emblaID.Replace("#", "") +
                                 " --APP_GROUP=\"" + appGroup + "\" --VP=Custom --VP_TYPE=" + vpType +
                                 " --VP_DLL=\"" + dllFile + "\"" + " --PARAM=\"DataBaseType;" + dbType +
-                                ";string\" --HIDDEN=true" + " --FILECOPY_DIR=\"" + fileCopyDir;
+                                ";string\" --HIDDEN=true" + " --FILECOPY_DIR=\"" + fileCopyDir + (fileCopyDir.EndsWith("\\") ? "\\\"" : "\"");
                 session.Log("Trying to run CLUPRegisterVPCustom with the command: " + arguments);
                 returnValue = RunProcess.StartProcess(programFiles + process + executeable, arguments, true, true);
 
