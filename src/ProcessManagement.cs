@@ -22,12 +22,13 @@ namespace TechToolCustomActions
 
     /// <summary>
     /// Checks every five seconds, the first check five seconds after start, and blocks up to ten
-    /// minutes; returns true if the process was still present at timeout. IsDone and _running are
-    /// never reset, so once a call sees the process end, every later call returns false at once.
+    /// minutes; returns true if the process was still present at timeout.
     /// </summary>
     public static bool CheckIfProcessRunning(string processName)
     {
       _pName = processName;
+      _running = true;
+      IsDone.Reset();
 
       var timer = new Timer {Interval = 5000};
       timer.Elapsed += TimerOnElapsed;
@@ -37,6 +38,7 @@ namespace TechToolCustomActions
 
       // Wait for process to be finished
       IsDone.WaitOne(TimeSpan.FromMinutes(10));
+      timer.Stop();
       
       return _running;
     }
@@ -61,9 +63,15 @@ namespace TechToolCustomActions
       {
         foreach (var process in Process.GetProcessesByName(ProcessName))
         {
-          // A Kill error, such as a process already gone or access denied, ends the loop silently
-          // and leaves later matches running.
-          process.Kill();
+          // A Kill error, such as a process already gone or access denied, is skipped silently and
+          // later matches are still killed.
+          try
+          {
+            process.Kill();
+          }
+          catch
+          {
+          }
         }
       }
       catch

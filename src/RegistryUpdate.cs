@@ -38,13 +38,13 @@ namespace TechToolCustomActions
       try
       {
         rootkey.DeleteSubKeyTree(subKey);
-        // The message joins hive and path with no separator, e.g. "Removed: HKLMSOFTWARE\A"; a
-        // missing subkey makes DeleteSubKeyTree throw and yields the failure message.
-        return "Removed: " + baseKey + subKey;
+        // e.g. "Removed: HKLM\SOFTWARE\A"; a missing subkey makes DeleteSubKeyTree throw and
+        // yields the failure message.
+        return "Removed: " + baseKey + "\\" + subKey;
       }
       catch (Exception)
       {
-        return "Failed to remove key: " + baseKey + subKey;
+        return "Failed to remove key: " + baseKey + "\\" + subKey;
       }
     }
 

@@ -56,8 +56,7 @@ namespace TechToolCustomActions
       string DefaultRootDir;
 
       // Precedence is "%APPROOT", then "%COMPONENTS", then the existing DEFAULTROOTDIR; the chosen
-      // value gets a trailing backslash, e.g. "D:\Apps" becomes "D:\Apps\", though the final log
-      // line shows it without one.
+      // value gets a trailing backslash, e.g. "D:\Apps" becomes "D:\Apps\".
       if (!String.IsNullOrEmpty(Session["%APPROOT"]))
       {
         DefaultRootDir = Session["%APPROOT"];
@@ -72,7 +71,7 @@ namespace TechToolCustomActions
       }
       Logger("DEFAULTROOTDIR After Environment test: "  + DefaultRootDir);
       Session["DEFAULTROOTDIR"] = DefaultRootDir + @"\";
-      Logger($"Finally setting property DEFAULTROOTDIR to {DefaultRootDir}");
+      Logger($"Finally setting property DEFAULTROOTDIR to {Session["DEFAULTROOTDIR"]}");
       return ActionResult.Success;
     }
 
@@ -181,10 +180,9 @@ namespace TechToolCustomActions
       if (String.CompareOrdinal(text, replaced) != 0)
       {
         // The file is rewritten as UTF-16 whatever its original encoding, and left untouched when
-        // nothing matched; the number in the log line below is the CompareOrdinal result of the
-        // two texts.
+        // nothing matched; the log line below gives the number of occurrences replaced.
         File.WriteAllText(fileName, replaced, Encoding.Unicode);
-        Logger($"{find} replaced {String.CompareOrdinal(text, replaced)} times in file {fileName}");
+        Logger($"{find} replaced {(text.Length - text.Replace(find, "").Length) / find.Length} times in file {fileName}");
         return true;
       }
       Logger($"WARNING {find} not found in {fileName}.");

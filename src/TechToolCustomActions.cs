@@ -1898,6 +1898,11 @@ namespace TechToolCustomActions
         {
             try
             {
+                var autoStartList = session.CustomActionData["AUTOSTARTLIST"];
+                session.Log("AutoStartList = " + autoStartList);
+                session.Log("Trying to run RemoveAutoStart");
+                RemoveAutoStartFromRegistry.RemoveAutoStart(autoStartList.Split(',').ToList());
+                session.Log("RemoveAutoStart OK");
                 return ActionResult.Success;
             }
             catch (Exception ex)

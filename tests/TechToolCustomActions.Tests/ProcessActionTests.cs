@@ -18,19 +18,20 @@ namespace TechToolCustomActions.Tests
             return Process.Start(exe, seconds.ToString());
         }
 
+        // The second wait in one process still waits for its own process to end.
         [Fact]
         public void ProcessWaitsReturnOnceTheProcessHasEnded()
         {
             using (var installer = new Installer())
             {
+                Assert.Equal(ActionResult.Success, Actions.IsReportingServiceRunning(installer.Session));
+                Assert.Contains("IsProcessRunning returned False", installer.Log.ToString());
+
                 var name = "ttwait" + new Random().Next(100000);
                 var process = Sleep(installer, name, 7);
                 installer.Session["CustomActionData"] = "PROCESSNAME=" + name;
-
                 Assert.Equal(ActionResult.Success, Actions.IsProcessRunning(installer.Session));
                 Assert.True(process.HasExited);
-                Assert.Equal(ActionResult.Success, Actions.IsReportingServiceRunning(installer.Session));
-                Assert.Contains("IsProcessRunning returned False", installer.Log.ToString());
             }
         }
 

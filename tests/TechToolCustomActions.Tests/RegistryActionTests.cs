@@ -72,6 +72,7 @@ namespace TechToolCustomActions.Tests
                     installer.Session["CustomActionData"] = "REGUPBKEY=HKCU;REGUPSKEY=" + key;
                     Assert.Equal(ActionResult.Success, Actions.RemoveRegistry(installer.Session));
                     Assert.Null(Registry.CurrentUser.OpenSubKey(key));
+                    Assert.Contains(@"Return code from RemoveRegistry: Removed: HKCU\" + key, installer.Log.ToString());
 
                     installer.Session["CustomActionData"] = "REGUPBKEY=HKXX;REGUPSKEY=" + key + ";REGUPNAME=a;REGUPVALUE=b;REGUPVALUEK=REG_SZ";
                     Actions.UpdateRegistry(installer.Session);
@@ -81,6 +82,32 @@ namespace TechToolCustomActions.Tests
                 {
                     Registry.CurrentUser.DeleteSubKeyTree(key, false);
                 }
+            }
+        }
+
+        [Fact]
+        public void RemoveAutoStartDeletesTheListedRunValues()
+        {
+            const string run = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
+            var missingKey = Installer.FirstMissingKey(Registry.LocalMachine, run);
+            try
+            {
+                Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + run, "tttest-a", "a.exe");
+                Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + run, "tttest-b", "b.exe");
+                var installer = new Installer("AUTOSTARTLIST=tttest-a,tttest-none");
+
+                Assert.Equal(ActionResult.Success, Actions.RemoveAutoStart(installer.Session));
+                Assert.Null(Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + run, "tttest-a", null));
+                Assert.Equal("b.exe", Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + run, "tttest-b", null));
+                Assert.Contains("RemoveAutoStart OK", installer.Log.ToString());
+                installer.Dispose();
+            }
+            finally
+            {
+                using (var key = Registry.LocalMachine.OpenSubKey(run, true))
+                    key.DeleteValue("tttest-b", false);
+                if (missingKey != null)
+                    Registry.LocalMachine.DeleteSubKeyTree(missingKey, false);
             }
         }
 

@@ -41,6 +41,7 @@ namespace TechToolCustomActions.Tests
                 Environment.SetEnvironmentVariable("APPROOT", @"D:\Apps");
                 Assert.Equal(ActionResult.Success, Actions.SetDefaultRootDir(installer.Session));
                 Assert.Equal(@"D:\Apps\", installer.Session["DEFAULTROOTDIR"]);
+                Assert.Contains(@"Finally setting property DEFAULTROOTDIR to D:\Apps\", installer.Log.ToString());
                 installer.Dispose();
             }
             finally
@@ -105,6 +106,7 @@ namespace TechToolCustomActions.Tests
 
                 Assert.Equal(ActionResult.Success, Actions.ReplaceText(installer.Session));
                 Assert.Equal("<add value=\"New\"/><add value=\"New\"/>", File.ReadAllText(file, Encoding.Unicode));
+                Assert.Contains("Old replaced 2 times in file", installer.Log.ToString());
             }
         }
     }
