@@ -143,6 +143,7 @@ namespace TechToolCustomActions.Tests
             {
                 var file = installer.File("backup-" + Path.GetFileName(installer.Folder) + ".config", "kept");
                 var backup = Path.Combine(Path.GetTempPath(), "TTBackUp", Path.GetFileName(file));
+                var created = !Directory.Exists(Path.GetDirectoryName(backup));
                 installer.Session["FILESTOBEBACKEDUP"] = file;
                 installer.Session["CustomActionData"] = "DECRYPTFILELIST=" + file;
 
@@ -153,6 +154,8 @@ namespace TechToolCustomActions.Tests
                 Assert.Equal(ActionResult.Success, Actions.RunRestoreFiles(installer.Session));
                 Assert.Equal("kept", File.ReadAllText(file));
                 File.Delete(backup);
+                if (created)
+                    Directory.Delete(Path.GetDirectoryName(backup));
             }
         }
 

@@ -47,6 +47,8 @@ namespace TechToolCustomActions.Tests
                 Assert.True(InRoot(StoreLocation.LocalMachine));
                 Assert.True(InRoot(StoreLocation.CurrentUser));
                 Assert.Contains("VeriSign Certificate installed successfully", installer.Log.ToString());
+                var extracted = installer.Log.ToString().Split('\n').Single(l => l.StartsWith("Certificate extracted in -  "));
+                Directory.Delete(Path.GetDirectoryName(extracted.Substring(28).Trim().Replace('\\', '/')));
                 installer.Dispose();
             }
             finally
