@@ -36,6 +36,11 @@ namespace TechToolCustomActions.Tests
             return path;
         }
 
+        public static void MakeExecutable(string path)
+        {
+            System.Diagnostics.Process.Start("chmod", "+x \"" + path + "\"").WaitForExit();
+        }
+
         /// <summary>The first key of path that does not exist yet: the one to delete after the test.</summary>
         public static string FirstMissingKey(RegistryKey root, string path)
         {

@@ -14,7 +14,7 @@ namespace TechToolCustomActions.Tests
         {
             var exe = installer.Folder + "/" + name;
             File.Copy("/bin/sleep", exe);
-            Process.Start("chmod", "+x \"" + exe + "\"").WaitForExit();
+            Installer.MakeExecutable(exe);
             return Process.Start(exe, seconds.ToString());
         }
 
@@ -75,7 +75,7 @@ namespace TechToolCustomActions.Tests
             using (var installer = new Installer())
             {
                 installer.File("tool.sh", "#!/bin/sh\npwd > out\nexit $1\n");
-                Process.Start("chmod", "+x \"" + installer.Folder + "/tool.sh\"").WaitForExit();
+                Installer.MakeExecutable(installer.Folder + "/tool.sh");
                 installer.Session["CustomActionData"] = "FILEPATH=" + installer.Folder + ";FILENAME=tool.sh;ARGS=0";
 
                 Assert.Equal(ActionResult.Success, Actions.ProcessStarter(installer.Session));
@@ -113,7 +113,7 @@ namespace TechToolCustomActions.Tests
             {
                 Directory.CreateDirectory("/JobCardMigration");
                 File.WriteAllText("/JobCardMigration/JobCardMigration.exe", "#!/bin/sh\nexit 7\n");
-                Process.Start("chmod", "+x /JobCardMigration/JobCardMigration.exe").WaitForExit();
+                Installer.MakeExecutable("/JobCardMigration/JobCardMigration.exe");
                 var installer = new Installer();
 
                 Assert.Equal(ActionResult.Success, Actions.RunJobCardMigration(installer.Session));

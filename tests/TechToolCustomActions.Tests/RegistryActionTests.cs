@@ -107,7 +107,10 @@ namespace TechToolCustomActions.Tests
             finally
             {
                 using (var key = Registry.LocalMachine.OpenSubKey(run, true))
+                {
+                    key.DeleteValue("tttest-a", false);
                     key.DeleteValue("tttest-b", false);
+                }
                 if (missingKey != null)
                     Registry.LocalMachine.DeleteSubKeyTree(missingKey, false);
             }

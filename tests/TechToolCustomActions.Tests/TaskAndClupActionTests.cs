@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Microsoft.Deployment.WindowsInstaller;
@@ -36,7 +35,7 @@ namespace TechToolCustomActions.Tests
             }
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/CLUPRegistration.exe"),
                 Agent + "/CLUPRegistration.exe", true);
-            Process.Start("chmod", "+x \"" + Agent + "/CLUPRegistration.exe\"").WaitForExit();
+            Installer.MakeExecutable(Agent + "/CLUPRegistration.exe");
         }
 
         public void Dispose()
