@@ -9,7 +9,7 @@ namespace TechToolCustomActions
 
         public static void KillTorronixItBafServiceHostServiceExe()
         {
-            ServiceController sc = new ServiceController();
+            using ServiceController sc = new ServiceController();
 
             sc.ServiceName = ServiceHostServiceName;
             if (sc.Status == ServiceControllerStatus.Running)
@@ -28,7 +28,7 @@ namespace TechToolCustomActions
 
         public static void StartTorronixItBafServiceHostServiceExe()
         {
-            ServiceController sc = new ServiceController();
+            using ServiceController sc = new ServiceController();
 
             sc.ServiceName = ServiceHostServiceName;
             if (sc.Status == ServiceControllerStatus.Stopped)

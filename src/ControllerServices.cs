@@ -13,7 +13,7 @@ namespace TechToolCustomActions
     public static void StopService(string serviceName)
     {
 
-      var controller = new ServiceController {ServiceName = serviceName};
+      using var controller = new ServiceController {ServiceName = serviceName};
 
       if (controller.Status == ServiceControllerStatus.Running)
       {
@@ -30,7 +30,7 @@ namespace TechToolCustomActions
     public static void StartService(string serviceName)
     {
 
-      var controller = new ServiceController {ServiceName = serviceName};
+      using var controller = new ServiceController {ServiceName = serviceName};
 
       if (controller.Status == ServiceControllerStatus.Stopped)
       {

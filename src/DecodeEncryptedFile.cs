@@ -43,7 +43,7 @@ namespace TechToolCustomActions
                         // "<CommonApplicationData>\app\a.config.enc" becomes
                         // "<CommonApplicationData>\app\a.config", which FileMode.Create then
                         // overwrites.
-                        outputFile = filePath.Replace(Path.GetExtension(filePath), "");
+                        outputFile = Path.ChangeExtension(filePath, null);
                         mySession.Log("Decoding file: " + outputFile);
 
                         // The last four bytes of the file are cut off, so only the bytes ahead of
@@ -52,8 +52,8 @@ namespace TechToolCustomActions
 
                         RijndaelManaged rijndaelManaged = new RijndaelManaged();
                         rijndaelManaged.Padding = PaddingMode.PKCS7;
-                        CryptoStream cryptostreamDecr = new CryptoStream(originalFileStream, rijndaelManaged.CreateDecryptor(passBytes, passBytes), CryptoStreamMode.Read);
-                        FileStream textfilefFileOutput = new FileStream(outputFile, FileMode.Create);
+                        using CryptoStream cryptostreamDecr = new CryptoStream(originalFileStream, rijndaelManaged.CreateDecryptor(passBytes, passBytes), CryptoStreamMode.Read);
+                        using FileStream textfilefFileOutput = new FileStream(outputFile, FileMode.Create);
 
                         int nByte;
                         while ((nByte = cryptostreamDecr.ReadByte()) != -1)

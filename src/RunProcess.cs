@@ -11,7 +11,7 @@ namespace TechToolCustomActions
   {
     public static int StartProcess(string fileName, string arguments, bool waitForExit, bool hidden)
     {
-      var process = new Process();
+      using var process = new Process();
       process.StartInfo.FileName = fileName;
 
       if (!String.IsNullOrEmpty(arguments))

@@ -25,7 +25,7 @@ namespace TechToolCustomActions
           session.Log($"Injection of permissions in services {service} - started ");
           if (!ServiceExist(service))
             continue;
-          var p = StartProcess("sc", "sdshow \"" + service + "\"");
+          using var p = StartProcess("sc", "sdshow \"" + service + "\"");
           var sPermissions = p.StandardOutput.ReadToEnd();
           p.WaitForExit();
           if (sPermissions.ToUpper().Contains("(A;;RPWPCR;;;WD)".ToUpper())) // Permission Already present
@@ -45,8 +45,10 @@ namespace TechToolCustomActions
             .Cast<Match>()
             .SelectMany(m => m.Groups.Cast<Group>(), (m, g) => g.Value).ToArray();
           var splitstring = new[] {innerSearch[1] + permissions + innerSearch[2]};
-          var processSetPermissions = StartProcess("sc", "sdset \"" + service + "\" \"" + splitstring[0] + "\"");
+          using var processSetPermissions = StartProcess("sc", "sdset \"" + service + "\" \"" + splitstring[0] + "\"");
           processSetPermissions.WaitForExit();
+          if (processSetPermissions.ExitCode != 0)
+            throw new Exception("sc sdset returned " + processSetPermissions.ExitCode);
           session.Log($"Injection of permissions in services {service} - Successfully injected");
 
         }

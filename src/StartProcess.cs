@@ -11,7 +11,7 @@ namespace TechToolCustomActions
   {
     public static int RunProcess(string fileName, string filePath, string arguments)
     {
-      var process = new Process
+      using var process = new Process
       {
         StartInfo =
         {

@@ -275,7 +275,7 @@ namespace TechToolCustomActions
 
             session.Log($"The directory {htmFolderPath} was deleted.");
 
-            var zip = ZipFile.Open(zipfilepath, ZipArchiveMode.Read);
+            using var zip = ZipFile.Open(zipfilepath, ZipArchiveMode.Read);
             zip.ExtractToDirectory(destinationpath);
             zip.Dispose();
 
@@ -1794,7 +1794,10 @@ namespace TechToolCustomActions
         {
             using (var classesRootKey = Registry.ClassesRoot)
             {
-                classesRootKey.DeleteSubKeyTree(KEY);
+                // Removes only the values AddDefaultPDFReader set, leaving the rest of the .pdf key.
+                var pdfKey = classesRootKey.OpenSubKey(KEY, true);
+                pdfKey.DeleteValue("");
+                pdfKey.OpenSubKey("OpenWithProgids", true)?.DeleteValue("", false);
             }
         }
         #endregion

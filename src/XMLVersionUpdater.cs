@@ -24,7 +24,7 @@ namespace TechToolCustomActions
       // Create backup copy to temp folder.
       File.Copy(filePath + fileName, tempPath + fileName, true);
 
-      var reader = new XmlTextReader(filePath + fileName);
+      using var reader = new XmlTextReader(filePath + fileName);
       // A null XmlResolver stops the reader resolving external resources such as DTDs.
       reader.XmlResolver = null;
 

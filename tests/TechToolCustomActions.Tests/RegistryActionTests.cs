@@ -157,9 +157,13 @@ namespace TechToolCustomActions.Tests
                 Assert.Equal("SumatraPDF", Registry.ClassesRoot.OpenSubKey(".pdf").GetValue(""));
                 Assert.Equal("SumatraPDF", Registry.ClassesRoot.OpenSubKey(@".pdf\OpenWithProgids").GetValue(""));
 
+                // Another application's value in the .pdf key stays when SumatraPDF is unregistered.
+                Registry.ClassesRoot.CreateSubKey(".pdf").SetValue("Content Type", "application/pdf");
                 installer.Session["CustomActionData"] = "Action=UnReg";
                 Assert.Equal(ActionResult.Success, Actions.RegisterSumatraPDF(installer.Session));
-                Assert.Null(Registry.ClassesRoot.OpenSubKey(".pdf"));
+                Assert.Null(Registry.ClassesRoot.OpenSubKey(".pdf").GetValue(""));
+                Assert.Null(Registry.ClassesRoot.OpenSubKey(@".pdf\OpenWithProgids").GetValue(""));
+                Assert.Equal("application/pdf", Registry.ClassesRoot.OpenSubKey(".pdf").GetValue("Content Type"));
                 installer.Dispose();
             }
             finally
