@@ -53,14 +53,14 @@ namespace TechToolCustomActions
                         RijndaelManaged rijndaelManaged = new RijndaelManaged();
                         rijndaelManaged.Padding = PaddingMode.PKCS7;
                         using CryptoStream cryptostreamDecr = new CryptoStream(originalFileStream, rijndaelManaged.CreateDecryptor(passBytes, passBytes), CryptoStreamMode.Read);
-                        using FileStream textfilefFileOutput = new FileStream(outputFile, FileMode.Create);
+                        using FileStream outputFileStream = new FileStream(outputFile, FileMode.Create);
 
                         int nByte;
                         while ((nByte = cryptostreamDecr.ReadByte()) != -1)
                         {
-                            textfilefFileOutput.WriteByte((byte)nByte);
+                            outputFileStream.WriteByte((byte)nByte);
                         }
-                        textfilefFileOutput.Close();
+                        outputFileStream.Close();
                         cryptostreamDecr.Close();
                     }
                     else

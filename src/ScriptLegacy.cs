@@ -121,7 +121,7 @@ namespace TechToolCustomActions
       return ActionResult.Success;
     }
 
-    internal ActionResult ReadProps(string productName)
+    internal ActionResult RemoveProps(string productName)
     {
       try
       {
@@ -130,8 +130,8 @@ namespace TechToolCustomActions
 
         var regPath = RegestrySoftwareTorronixIt + productName;
 
-        // Deletes the product's whole registry key rather than reading it; RemoveRegistry reports
-        // failure only as an ignored string, so the action always succeeds.
+        // Deletes the product's whole registry key; RemoveRegistry reports failure only as an
+        // ignored string, so the action always succeeds.
         RegistryUpdate.RemoveRegistry("HKLM", regPath);
       }
       catch (Exception exception)

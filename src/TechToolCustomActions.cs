@@ -20,7 +20,7 @@ namespace TechToolCustomActions
 {
     public static class TechToolCustomActions
     {
-        private const string KEY = ".pdf";
+        private const string PdfExtension = ".pdf";
 
         #region VeriSign Universal Root Certificates
 
@@ -578,12 +578,12 @@ namespace TechToolCustomActions
                 var xmlPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\" +
                               "Tech Tool\\information\\InstalledVersions\\" + productFile;
                 var programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-                var process = "\\Client Update\\Agent\\";
+                var folder = "\\Client Update\\Agent\\";
                 var executeable = "CLUPRegistration.exe";
                 var arguments = "--APP_NEW=\"" + track + "\" --EMBLAID=" + emblaID.Replace("#", "") + " --APP_GROUP=\"" + appGroup + "\" --VP=\"Xml\" --PARAM=\"XmlFilename;" + xmlPath + ";string\" --PARAM=\"VersionXPath;" + xPath + ";string\" --MINIMIZE_UAC_PROMPTS=true";
 
                 session.Log("Trying to run CLUPRegisterXML with the command: " + arguments);
-                returnValue = RunProcess.StartProcess(programFiles + process + executeable, arguments, true, true);
+                returnValue = RunProcess.StartProcess(programFiles + folder + executeable, arguments, true, true);
 
                 session.Log("Return code from CLUPRegistration: " + CLUPReturnCode(returnValue));
             }
@@ -618,7 +618,7 @@ namespace TechToolCustomActions
                                 caProductFile;
 
                 var programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-                var process = "\\Client Update\\Agent\\";
+                var folder = "\\Client Update\\Agent\\";
                 var executeable = "CLUPRegistration.exe";
                 var arguments =
                     "--APP_NEW=\"" + track + "\" " +
@@ -630,7 +630,7 @@ namespace TechToolCustomActions
                          "--MINIMIZE_UAC_PROMPTS=true";
 
                 session.Log("Trying to run CLUPRegisterTT with the command: " + arguments);
-                returnValue = RunProcess.StartProcess(programFiles + process + executeable, arguments, true, true);
+                returnValue = RunProcess.StartProcess(programFiles + folder + executeable, arguments, true, true);
 
 
                 session.Log("Return code from CLUPRegistration: " + CLUPReturnCode(returnValue));
@@ -648,7 +648,7 @@ namespace TechToolCustomActions
                          "--MINIMIZE_UAC_PROMPTS=true";
 
                 session.Log("Trying to register VOCOM 1 track with the command: " + arguments);
-                returnValue = RunProcess.StartProcess(programFiles + process + executeable, arguments, true, true);
+                returnValue = RunProcess.StartProcess(programFiles + folder + executeable, arguments, true, true);
 
                 session.Log("Return code from CLUPRegistration: " + CLUPReturnCode(returnValue));
 
@@ -667,7 +667,7 @@ namespace TechToolCustomActions
                          
                 session.Log("Trying to register Diagnostic Communication Database 000.009 track with the command:" +
                             arguments);
-                returnValue = RunProcess.StartProcess(programFiles + process + executeable, arguments, true, true);
+                returnValue = RunProcess.StartProcess(programFiles + folder + executeable, arguments, true, true);
 
                 session.Log("Return code from CLUPRegistration: " + CLUPReturnCode(returnValue));
 
@@ -697,7 +697,7 @@ namespace TechToolCustomActions
 
                     session.Log("Trying to register Diagnostic Communication Database (M) 000.009 track with the command:" +
                                 arguments);
-                    returnValue = RunProcess.StartProcess(programFiles + process + executeable, arguments, true, true);
+                    returnValue = RunProcess.StartProcess(programFiles + folder + executeable, arguments, true, true);
 
                     session.Log("Return code from CLUPRegistration: " + CLUPReturnCode(returnValue));
                 }
@@ -716,7 +716,7 @@ namespace TechToolCustomActions
                              "--IS_INSTALLED=false";
 
                 session.Log("Trying to register SEM FW download track with the command: " + arguments);
-                returnValue = RunProcess.StartProcess(programFiles + process + executeable, arguments, true, true);
+                returnValue = RunProcess.StartProcess(programFiles + folder + executeable, arguments, true, true);
 
                 session.Log("Return code from CLUPRegistration: " + CLUPReturnCode(returnValue));
 
@@ -735,7 +735,7 @@ namespace TechToolCustomActions
                          "--MINIMIZE_UAC_PROMPTS=true";
 
                 session.Log("Trying to register Trusted Certificate list update track with the command: " + arguments);
-                returnValue = RunProcess.StartProcess(programFiles + process + executeable, arguments, true, true);
+                returnValue = RunProcess.StartProcess(programFiles + folder + executeable, arguments, true, true);
 
                 session.Log("Return code from CLUPRegistration: " + CLUPReturnCode(returnValue));
 
@@ -752,7 +752,7 @@ namespace TechToolCustomActions
                              "--IS_INSTALLED=false";
 
                 session.Log("Trying to register SEMS EU Firmwares track with the command: " + arguments);
-                returnValue = RunProcess.StartProcess(programFiles + process + executeable, arguments, true, true);
+                returnValue = RunProcess.StartProcess(programFiles + folder + executeable, arguments, true, true);
 
                 session.Log("Return code from CLUPRegistration: " + CLUPReturnCode(returnValue));
 
@@ -769,7 +769,7 @@ namespace TechToolCustomActions
                              "--IS_INSTALLED=false";
 
                 session.Log("Trying to register SEMS LA Firmwares track with the command: " + arguments);
-                returnValue = RunProcess.StartProcess(programFiles + process + executeable, arguments, true, true);
+                returnValue = RunProcess.StartProcess(programFiles + folder + executeable, arguments, true, true);
 
                 session.Log("Return code from CLUPRegistration: " + CLUPReturnCode(returnValue));
 
@@ -786,7 +786,7 @@ namespace TechToolCustomActions
                              "--IS_INSTALLED=false";
 
                 session.Log("Trying to register SEMS OC Firmwares track with the command: " + arguments);
-                returnValue = RunProcess.StartProcess(programFiles + process + executeable, arguments, true, true);
+                returnValue = RunProcess.StartProcess(programFiles + folder + executeable, arguments, true, true);
 
                 session.Log("Return code from CLUPRegistration: " + CLUPReturnCode(returnValue));
 
@@ -803,7 +803,7 @@ namespace TechToolCustomActions
                              "--IS_INSTALLED=false";
 
                 session.Log("Trying to register SEMS WW Firmwares track with the command: " + arguments);
-                returnValue = RunProcess.StartProcess(programFiles + process + executeable, arguments, true, true);
+                returnValue = RunProcess.StartProcess(programFiles + folder + executeable, arguments, true, true);
 
                 session.Log("Return code from CLUPRegistration: " + CLUPReturnCode(returnValue));
 
@@ -834,7 +834,7 @@ namespace TechToolCustomActions
                 var commonAppDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
 
                 var programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-                var process = "\\Client Update\\Agent\\";
+                var folder = "\\Client Update\\Agent\\";
                 var executeable = "CLUPRegistration.exe";
                 var arguments =
                     "--APP_NEW=\"" + track + "\" " +
@@ -847,7 +847,7 @@ namespace TechToolCustomActions
                          
 
                 session.Log("Trying to run CLUPRegisterHidden with the command: " + arguments);
-                returnValue = RunProcess.StartProcess(programFiles + process + executeable, arguments, true, true);
+                returnValue = RunProcess.StartProcess(programFiles + folder + executeable, arguments, true, true);
 
                 session.Log("Return code from CLUPRegistration: " + CLUPReturnCode(returnValue));
 
@@ -880,14 +880,14 @@ namespace TechToolCustomActions
                 var fileCopyDir = session.CustomActionData["CLUPREGFCOPYDIR"];
 
                 var programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-                var process = "\\Client Update\\Agent\\";
+                var folder = "\\Client Update\\Agent\\";
                 var executeable = "CLUPRegistration.exe";
                 var arguments = "--APP_NEW=\"" + track + "\" --EMBLAID=" + emblaID.Replace("#", "") +
                                 " --APP_GROUP=\"" + appGroup + "\" --VP=Custom --VP_TYPE=" + vpType +
                                 " --VP_DLL=\"" + dllFile + "\"" + " --PARAM=\"DataBaseType;" + dbType +
                                 ";string\" --HIDDEN=true" + " --FILECOPY_DIR=\"" + fileCopyDir + (fileCopyDir.EndsWith("\\") ? "\\\"" : "\"");
                 session.Log("Trying to run CLUPRegisterVPCustom with the command: " + arguments);
-                returnValue = RunProcess.StartProcess(programFiles + process + executeable, arguments, true, true);
+                returnValue = RunProcess.StartProcess(programFiles + folder + executeable, arguments, true, true);
 
                 session.Log("Return code from CLUPRegistration: " + CLUPReturnCode(returnValue));
 
@@ -914,13 +914,13 @@ namespace TechToolCustomActions
                 var emblaID = session.CustomActionData["EMBLAID"];
 
                 var programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-                var process = "\\Client Update\\Agent\\";
+                var folder = "\\Client Update\\Agent\\";
                 var executeable = "CLUPRegistration.exe";
                 var appGroup = session.CustomActionData["CLUPREGAPPGROUP"];
                 var arguments = "--APP_GROUP_OLD=\"" + appGroup + "\" --EMBLAID=" + emblaID.Replace("#", "");
 
                 session.Log("Trying to run CLUPUnregister with the command: " + arguments);
-                returnValue = RunProcess.StartProcess(programFiles + process + executeable, arguments, true, true);
+                returnValue = RunProcess.StartProcess(programFiles + folder + executeable, arguments, true, true);
 
                 session.Log("Return code from CLUPRegistration: " + CLUPReturnCode(returnValue));
 
@@ -930,7 +930,7 @@ namespace TechToolCustomActions
                 arguments = "--APP_OLD=\"" + track + "\" --EMBLAID=" + emblaID.Replace("#", "");
 
                 session.Log("Trying to run CLUPUnregister with the command: " + arguments);
-                returnValue = RunProcess.StartProcess(programFiles + process + executeable, arguments, true, true);
+                returnValue = RunProcess.StartProcess(programFiles + folder + executeable, arguments, true, true);
 
                 session.Log("Return code from CLUPRegistration: " + CLUPReturnCode(returnValue));
             }
@@ -1011,11 +1011,11 @@ namespace TechToolCustomActions
             try
             {
                 var programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-                var process = "\\JobCardMigration\\";
+                var folder = "\\JobCardMigration\\";
                 var executeable = "JobCardMigration.exe";
 
                 session.Log("Trying to run JobCardMigration");
-                returnValue = RunProcess.StartProcess(programFiles + process + executeable, "", true, true);
+                returnValue = RunProcess.StartProcess(programFiles + folder + executeable, "", true, true);
 
                 session.Log("Return code from JobCardMigration: " + returnValue);
 
@@ -1254,14 +1254,14 @@ namespace TechToolCustomActions
             {
                 var filePath = session.CustomActionData["RPFILEPATH"];
                 var arguments = session.CustomActionData["RPARGUMENTS"];
-                var waitAndHide = session.CustomActionData["RPWAITFOREXIT"];
+                var waitForExit = session.CustomActionData["RPWAITFOREXIT"];
                 var hideProcess = session.CustomActionData["RPHIDDEN"];
 
                 var returnValue = -1;
                 var isWait = true;
                 var isHide = true;
 
-                if (waitAndHide == "false")
+                if (waitForExit == "false")
                 {
                     isWait = false;
                 }
@@ -1296,14 +1296,14 @@ namespace TechToolCustomActions
             {
                 var filePath = session["TBFILEPATH"];
                 var arguments = session["TBARGUMENTS"];
-                var waitAndHide = session["TBWAITFOREXIT"];
+                var waitForExit = session["TBWAITFOREXIT"];
                 var hideProcess = session["TBHIDDEN"];
 
                 var returnValue = -1;
                 var isWait = true;
                 var isHide = true;
 
-                if (waitAndHide == "false")
+                if (waitForExit == "false")
                 {
                     isWait = false;
                 }
@@ -1469,10 +1469,10 @@ namespace TechToolCustomActions
                     session.Log("RemoveToolboxComponents - FAILED Remove: {0}", path);
             }
 
-            var productID = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\EMR2 Dataset Programmer";
+            var uninstallKey = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\EMR2 Dataset Programmer";
 
             session.Log("RemoveToolboxComponents - Removing EMR2 reg: {0}",
-                RegistryUpdate.RemoveRegistry("HKLM", productID));
+                RegistryUpdate.RemoveRegistry("HKLM", uninstallKey));
 
             //Remove uninstall folder for Toolbox
 
@@ -1743,7 +1743,7 @@ namespace TechToolCustomActions
         #region RegisterDefaultPDF
         private static void Run(string action)
         {
-            var key = Registry.ClassesRoot.OpenSubKey(KEY);
+            var key = Registry.ClassesRoot.OpenSubKey(PdfExtension);
             if (key != null)
             {
                 var pdfProgram = (string)key.GetValue("");
@@ -1781,7 +1781,7 @@ namespace TechToolCustomActions
             //HKCR/.pdf/(Default) => SumatraPDF
             using (var classesRootKey = Registry.ClassesRoot)
             {
-                var pdfKey = classesRootKey.CreateSubKey(KEY);
+                var pdfKey = classesRootKey.CreateSubKey(PdfExtension);
                 //set value
                 pdfKey.SetValue("", "SumatraPDF", RegistryValueKind.String);
 
@@ -1795,7 +1795,7 @@ namespace TechToolCustomActions
             using (var classesRootKey = Registry.ClassesRoot)
             {
                 // Removes only the values AddDefaultPDFReader set, leaving the rest of the .pdf key.
-                var pdfKey = classesRootKey.OpenSubKey(KEY, true);
+                var pdfKey = classesRootKey.OpenSubKey(PdfExtension, true);
                 pdfKey.DeleteValue("");
                 pdfKey.OpenSubKey("OpenWithProgids", true)?.DeleteValue("", false);
             }
@@ -1825,7 +1825,7 @@ namespace TechToolCustomActions
 
         }
         #endregion
-        #region CleanupT3Installation
+        #region CleanupInstallation
 
         [CustomAction]
         public static ActionResult CleanupInstallation(Session session)
