@@ -6,7 +6,6 @@ namespace TechToolCustomActions
     public static class CleanupTTInstallation
     {
         private static Session mySession;
-        private static string deleteFilepath;
 
         public static void Execute(string fileList, Session session)
         {

@@ -116,7 +116,7 @@ namespace TechToolCustomActions
                     // "SysInfo" holds the password as DPAPI-protected Base64; a missing value
                     // makes GetValue return null and ToString throw, which the catch turns into a
                     // null result.
-                    return (((string)rk.GetValue("SysInfo").ToString()).Unprotect());
+                    return rk.GetValue("SysInfo").ToString().Unprotect();
                 }
 
                 mySession.Log("Registry value = !!!!!!!!!!!");

@@ -94,10 +94,9 @@ namespace TechToolCustomActions
       // passed as a string, and if SetValue cannot store it as the requested kind the exception is
       // rethrown after the key is closed.
       var key = baseKey.CreateSubKey(subKey);
-      object objValue = value;
       try
       {
-        key.SetValue(name, objValue, valueKind);
+        key.SetValue(name, value, valueKind);
       }
       catch (Exception e)
       {

@@ -149,7 +149,7 @@ namespace TechToolCustomActions
       // IndexOutOfRangeException.
       var data = Session["CustomActionData"].Split(';');
       string file = data[0];
-      file = file.ToString().Replace(@"\\", @"\");
+      file = file.Replace(@"\\", @"\");
       string replacement = data[1];
       string find = data[2];
 

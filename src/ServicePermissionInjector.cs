@@ -44,8 +44,8 @@ namespace TechToolCustomActions
           var innerSearch = Regex.Matches(outerSearch, "(.*)(S:.*\\))")
             .Cast<Match>()
             .SelectMany(m => m.Groups.Cast<Group>(), (m, g) => g.Value).ToArray();
-          var splitstring = new[] {innerSearch[1] + permissions + innerSearch[2]};
-          using var processSetPermissions = StartProcess("sc", "sdset \"" + service + "\" \"" + splitstring[0] + "\"");
+          var descriptor = innerSearch[1] + permissions + innerSearch[2];
+          using var processSetPermissions = StartProcess("sc", "sdset \"" + service + "\" \"" + descriptor + "\"");
           processSetPermissions.WaitForExit();
           if (processSetPermissions.ExitCode != 0)
             throw new Exception("sc sdset returned " + processSetPermissions.ExitCode);

@@ -1668,7 +1668,7 @@ namespace TechToolCustomActions
         [CustomAction]
         public static ActionResult RegisterSumatraPDF(Session session)
         {
-            var action = session.CustomActionData["Action"].ToString();
+            var action = session.CustomActionData["Action"];
             try
             {
                 Run(action);
